@@ -955,7 +955,7 @@ namespace IntegratorHelper
 
             var cert = UC.Common.Utils.CertificateUtils.GenerateSelfSignedCertificate(hostnames, "CN=IntegratorApi" + suffix, "CN=IntegratorCA" + suffix, notBefore, notAfter, 2048, "SHA256WithRSA", privateKey);
 
-            var pfxCert = new X509Certificate2(cert.Export(X509ContentType.Pfx), (string)null, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            var pfxCert = new X509Certificate2(cert.Export(X509ContentType.Pfx, string.Empty), (string)null, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 
             UC.Common.Utils.CertificateUtils.AddCertificate(pfxCert, StoreName.My, StoreLocation.LocalMachine);
 
