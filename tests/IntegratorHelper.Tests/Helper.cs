@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IntegratorHelper.Tests
+{
+    // The tests change the machine (Mono's registry, the SSL bindings, Integrator processes): they run one at a
+    // time, and this puts the registry and the bindings back and kills the Integrators when they are done.
+    public class MachineState : IDisposable
+    {
+        private const string Saved = "/tmp/IntegratorHelper.Tests.saved";
+        private static readonly string[] Folders = { "/etc/mono/registry", Environment.GetEnvironmentVariable("HOME") + "/.mono/registry", "/usr/share/SslCertBinding.Net" };
+
+        public MachineState()
+        {
+            Helper.Shell($"rm -rf {Saved}; mkdir -p {Saved}" + string.Concat(Folders.Select((f, i) => $"; [ ! -d {f} ] || cp -a {f} {Saved}/{i}")));
+        }
+
+        public void Dispose()
+        {
+            Helper.KillIntegrators();
+            Helper.Shell(string.Concat(Folders.Select((f, i) => $"rm -rf {f}; [ ! -d {Saved}/{i} ] || cp -a {Saved}/{i} {f}; ")));
+        }
+    }
+
+    [CollectionDefinition("machine")]
+    public class MachineCollection : ICollectionFixture<MachineState>
+    {
+    }
+
+    public class Result
+    {
+        public int ExitCode;
+        public string Out;
+        public string Error;
+        public string Log;
+    }
+
+    public static class Helper
+    {
+        public static readonly string Dir = FindExeDir();
+        public static readonly string IntegratorLog = Path.Combine(Dir, "Integrator.log");
+
+        private static string FindExeDir()
+        {
+            var testDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var configuration = testDir.Parent.Name;
+            return Path.GetFullPath(Path.Combine(testDir.FullName, "../../../../../src/bin", configuration, "net48"));
+        }
+
+        // Runs IntegratorHelper.exe as the README's start command does. Output is read from the program's own
+        // .out/.err files, not through pipes: an Integrator that it starts would inherit them and hold them open.
+        public static Result Run(string arguments, string tapiRequest = null, bool readStderr = false)
+        {
+            var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Dir, "IntegratorHelper.exe")}\" {arguments}") { UseShellExecute = false, RedirectStandardError = readStderr };
+            info.EnvironmentVariables.Remove("TAPI_REQUEST_MAKECALL");
+            if (tapiRequest != null)
+            {
+                info.EnvironmentVariables["TAPI_REQUEST_MAKECALL"] = tapiRequest;
+            }
+            using (var process = Process.Start(info))
+            {
+                var stderr = readStderr ? process.StandardError.ReadToEnd() : string.Empty;
+                Assert.True(process.WaitForExit(120000), "IntegratorHelper didn't exit: " + arguments);
+                var file = Path.Combine(Path.GetTempPath(), "IntegratorHelper" + process.Id);
+                return new Result
+                {
+                    ExitCode = process.ExitCode,
+                    Out = File.ReadAllText(file + ".out"),
+                    Error = File.ReadAllText(file + ".err") + stderr,
+                    Log = File.ReadAllText(file + ".log"),
+                };
+            }
+        }
+
+        public static void Shell(string command)
+        {
+            using (var process = Process.Start(new ProcessStartInfo("bash", $"-c \"{command}\"") { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
+        // The values of a key as Mono's registry keeps them on disk (this process would cache them)
+        public static Dictionary<string, string> RegistryValues(string root, string key)
+        {
+            var file = Path.Combine(root, key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+            return !File.Exists(file) ? new Dictionary<string, string>()
+                : XDocument.Load(file).Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value);
+        }
+
+        public static Process[] Integrators()
+        {
+            return Process.GetProcessesByName("Integrator");
+        }
+
+        public static void KillIntegrators()
+        {
+            foreach (var process in Integrators())
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+        }
+
+        public static string[] IntegratorLines()
+        {
+            for (var i = 0; i < 50 && !File.Exists(IntegratorLog); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            return File.ReadAllLines(IntegratorLog);
+        }
+
+        public static void StartAfresh()
+        {
+            KillIntegrators();
+            File.Delete(IntegratorLog);
+        }
+    }
+}
