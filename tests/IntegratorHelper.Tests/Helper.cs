@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -96,9 +97,20 @@ namespace IntegratorHelper.Tests
                 : XDocument.Load(file).Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value);
         }
 
+        // Integrators that are running: a killed one stays a zombie until the machine's init reaps it
         public static Process[] Integrators()
         {
-            return Process.GetProcessesByName("Integrator");
+            return Process.GetProcessesByName("Integrator").Where(p => File.ReadAllText($"/proc/{p.Id}/stat").Split(' ')[2] != "Z").ToArray();
+        }
+
+        // Under Mono, WaitForExit doesn't wait for a process that isn't a child: wait until init has reaped those
+        // that were killed, as IntegratorHelper counts them until then
+        public static void AwaitReaped()
+        {
+            for (var i = 0; i < 100 && Process.GetProcessesByName("Integrator").Length > Integrators().Length; i++)
+            {
+                Thread.Sleep(100);
+            }
         }
 
         public static void KillIntegrators()
@@ -106,15 +118,16 @@ namespace IntegratorHelper.Tests
             foreach (var process in Integrators())
             {
                 process.Kill();
-                process.WaitForExit();
             }
+            Thread.Sleep(100);
+            AwaitReaped();
         }
 
         public static string[] IntegratorLines()
         {
             for (var i = 0; i < 50 && !File.Exists(IntegratorLog); i++)
             {
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
             }
             return File.ReadAllLines(IntegratorLog);
         }
