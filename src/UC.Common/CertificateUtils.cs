@@ -66,9 +66,10 @@ namespace UC.Common.Utils
                 {
                     cspParameters.Flags = CspProviderFlags.UseMachineKeyStore;
                 }
-                using (var key = new RSACryptoServiceProvider(cspParameters) { PersistKeyInCsp = true })
+                using (var key = new RSACryptoServiceProvider(cspParameters))
                 {
                     key.ImportParameters(((RSA)cert.PrivateKey).ExportParameters(true));
+                    key.PersistKeyInCsp = true;
                 }
             }
         }
