@@ -100,7 +100,7 @@ namespace IntegratorHelper.Tests
         // Integrators that are running: a killed one stays a zombie until the machine's init reaps it
         public static Process[] Integrators()
         {
-            return Process.GetProcessesByName("Integrator").Where(p => File.ReadAllText($"/proc/{p.Id}/stat").Split(' ')[2] != "Z").ToArray();
+            return Process.GetProcessesByName("Integrator").Where(p => !File.Exists($"/proc/{p.Id}/stat") || File.ReadAllText($"/proc/{p.Id}/stat").Split(' ')[2] != "Z").ToArray();
         }
 
         // Under Mono, WaitForExit doesn't wait for a process that isn't a child: wait until init has reaped those
@@ -123,13 +123,16 @@ namespace IntegratorHelper.Tests
             AwaitReaped();
         }
 
-        public static string[] IntegratorLines()
+        // The Integrator writes a command once it has read it, maybe after IntegratorHelper has exited
+        public static void AssertIntegratorLines(params string[] expected)
         {
-            for (var i = 0; i < 50 && !File.Exists(IntegratorLog); i++)
+            var lines = new string[0];
+            for (var i = 0; i < 50 && !lines.SequenceEqual(expected); i++)
             {
                 Thread.Sleep(100);
+                lines = File.Exists(IntegratorLog) ? File.ReadAllLines(IntegratorLog) : lines;
             }
-            return File.ReadAllLines(IntegratorLog);
+            Assert.Equal(expected, lines);
         }
 
         public static void StartAfresh()

@@ -36,7 +36,7 @@ namespace IntegratorHelper.Tests
             AssertRunning("--user=carol");
             Assert.Equal(0, Helper.Run("dave,+4930").ExitCode);
             AssertRunning("--user=dave --tel=+4930");
-            Assert.Equal(new[] { "Started: --user=alice --tel=+4930123", "Started: --user=bob", "Started: --user=carol", "Started: --user=dave --tel=+4930" }, Helper.IntegratorLines());
+            Helper.AssertIntegratorLines("Started: --user=alice --tel=+4930123", "Started: --user=bob", "Started: --user=carol", "Started: --user=dave --tel=+4930");
         }
 
         [Fact]
@@ -58,7 +58,7 @@ namespace IntegratorHelper.Tests
         {
             Assert.Equal(0, Helper.Run("--action=DIAL --name=CALLTO --params=\"tel:+49 30 1234\"").ExitCode);
             Assert.Equal(0, Helper.Run("--action=DIAL --name=LYNC --params=\"<tel:+4930123>\"").ExitCode);
-            Assert.Equal(new[] { "Started:", "MakeCall tel:+49301234", "MakeCall +4930123" }, Helper.IntegratorLines());
+            Helper.AssertIntegratorLines("Started:", "MakeCall tel:+49301234", "MakeCall +4930123");
         }
 
         [Theory]
@@ -80,7 +80,7 @@ namespace IntegratorHelper.Tests
             Assert.Equal(0, Helper.Run("--action=APIADDRESS --name=https://localhost:8443").ExitCode);
             Assert.Equal(0, Helper.Run("--action=RECORDSUSPEND --name=recording").ExitCode);
             Assert.Equal(0, Helper.Run("--action=RECORDRESUME --name=recording").ExitCode);
-            Assert.Equal(new[] { "Started:", "ShowView contacts", "RegisterApiAddress https://localhost:8443", "RecordSuspend ", "RecordResume " }, Helper.IntegratorLines());
+            Helper.AssertIntegratorLines("Started:", "ShowView contacts", "RegisterApiAddress https://localhost:8443", "RecordSuspend ", "RecordResume ");
         }
     }
 }

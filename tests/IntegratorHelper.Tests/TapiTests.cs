@@ -85,7 +85,7 @@ namespace IntegratorHelper.Tests
         {
             Helper.StartAfresh();
             Assert.Equal(0, Helper.Run("", "+49 30 1234").ExitCode);
-            Assert.Equal(new[] { "Started:", "MakeCall +49301234" }, Helper.IntegratorLines());
+            Helper.AssertIntegratorLines("Started:", "MakeCall +49301234");
             Assert.Equal(255, Helper.Run("").ExitCode);
         }
 
