@@ -7,6 +7,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -32,7 +33,17 @@ namespace UC.Common.Utils
 
         public static X509Certificate2 GenerateSelfSignedCertificate(string[] hostNames, string subjectName, string issuerName, DateTime notBefore, DateTime notAfter, int keyStrength, string signatureAlgorithm, AsymmetricKeyParameter issuerPrivateKey)
         {
-            var keyPair = GenerateKeyPair(keyStrength);
+            // Mono exports a part of the private key that is shorter than its length (a leading zero byte) as a DER
+            // integer that it can't read back, and the certificate loses its key on the way through PKCS#12: take a
+            // key whose parts fill their lengths
+            AsymmetricCipherKeyPair keyPair;
+            RsaPrivateCrtKeyParameters key;
+            do
+            {
+                keyPair = GenerateKeyPair(keyStrength);
+                key = (RsaPrivateCrtKeyParameters)keyPair.Private;
+            }
+            while (key.Exponent.BitLength <= keyStrength - 8 || new[] { key.DP, key.DQ, key.QInv }.Any(v => v.BitLength <= keyStrength / 2 - 8));
             var generator = CreateGenerator(subjectName, issuerName, notBefore, notAfter, keyPair.Public);
             generator.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(KeyPurposeID.IdKPServerAuth));
             generator.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(hostNames.Select(h => new GeneralName(GeneralName.DnsName, h)).ToArray()));
