@@ -18,7 +18,7 @@ namespace IntegratorHelper.Tests
             foreach (var protocol in new[] { "dial", "callto", "tel", "sip" })
             {
                 var command = Helper.RegistryValues("/etc/mono/registry/ClassesRoot", protocol + @"\shell\open\command")[""];
-                Assert.Equal($"\"{Path.Combine(Helper.Dir, "IntegratorHelper.exe")}\" {HandlerCommand}", command);
+                Assert.Equal($"\"{Helper.Exe}\" {HandlerCommand}", command);
             }
             Assert.Equal("CALLTO=True", Helper.Run("--action=PRINT --name=CALLTO").Out.Trim());
 
@@ -63,7 +63,7 @@ namespace IntegratorHelper.Tests
         [Fact]
         public void EchoShowsAMessageBox()
         {
-            var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Helper.Dir, "IntegratorHelper.exe")}\" --action=ECHO --name=hello") { UseShellExecute = false };
+            var info = new ProcessStartInfo("mono", $"\"{Helper.Exe}\" --action=ECHO --name=hello") { UseShellExecute = false };
             using (var echo = Process.Start(info))
             {
                 var windows = string.Empty;
@@ -75,7 +75,7 @@ namespace IntegratorHelper.Tests
                 }
                 Assert.False(echo.HasExited);
                 echo.Kill();
-                Assert.Contains("\"Echo: " + Path.Combine(Helper.Dir, "IntegratorHelper.exe") + " --action=ECHO --name=hello\"", windows);
+                Assert.Contains("\"Echo: " + Helper.Exe + " --action=ECHO --name=hello\"", windows);
             }
         }
     }

@@ -46,6 +46,7 @@ namespace IntegratorHelper.Tests
     public static class Helper
     {
         public static readonly string Dir = FindExeDir();
+        public static readonly string Exe = Path.Combine(Dir, "IntegratorHelper.exe");
         public static readonly string IntegratorLog = Path.Combine(Dir, "Integrator.log");
 
         private static string FindExeDir()
@@ -59,7 +60,7 @@ namespace IntegratorHelper.Tests
         // .out/.err files, not through pipes: an Integrator that it starts would inherit them and hold them open.
         public static Result Run(string arguments, string tapiRequest = null, bool readStderr = false)
         {
-            var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Dir, "IntegratorHelper.exe")}\" {arguments}") { UseShellExecute = false, RedirectStandardError = readStderr };
+            var info = new ProcessStartInfo("mono", $"\"{Exe}\" {arguments}") { UseShellExecute = false, RedirectStandardError = readStderr };
             info.EnvironmentVariables.Remove("TAPI_REQUEST_MAKECALL");
             if (tapiRequest != null)
             {
@@ -89,10 +90,16 @@ namespace IntegratorHelper.Tests
             }
         }
 
+        // The folder in which Mono's registry keeps a key
+        public static string RegistryFolder(string root, string key)
+        {
+            return Path.Combine(root, key.ToLowerInvariant().Replace('\\', '/'));
+        }
+
         // The values of a key as Mono's registry keeps them on disk (this process would cache them)
         public static Dictionary<string, string> RegistryValues(string root, string key)
         {
-            var file = Path.Combine(root, key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+            var file = Path.Combine(RegistryFolder(root, key), "values.xml");
             return !File.Exists(file) ? new Dictionary<string, string>()
                 : XDocument.Load(file).Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value);
         }

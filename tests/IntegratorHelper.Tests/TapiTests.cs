@@ -11,7 +11,6 @@ namespace IntegratorHelper.Tests
     {
         private const string LocalMachine = "/etc/mono/registry/LocalMachine";
         private const string ProvidersKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Providers";
-        private static readonly string Exe = Path.Combine(Helper.Dir, "IntegratorHelper.exe");
 
         private static Dictionary<string, string> Providers()
         {
@@ -51,7 +50,7 @@ namespace IntegratorHelper.Tests
         [Fact]
         public void EnableTapiDriverFailsWithoutTheProvidersKey()
         {
-            var key = Path.Combine(LocalMachine, ProvidersKey.ToLowerInvariant().Replace('\\', '/'));
+            var key = Helper.RegistryFolder(LocalMachine, ProvidersKey);
             Directory.Move(key, key + ".moved");
             try
             {
@@ -71,8 +70,8 @@ namespace IntegratorHelper.Tests
             const string AppPaths = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\";
             Assert.Equal(0, Helper.Run("--action=ENABLE --name=TAPIHANDLER").ExitCode);
             Assert.Equal("TAPIHANDLER=True", Helper.Run("--action=PRINT --name=TAPIHANDLER").Out.Trim());
-            Assert.Equal(Exe, Helper.RegistryValues(LocalMachine, AppPaths + "Dialer.exe")[""]);
-            Assert.Equal(Exe, Helper.RegistryValues(LocalMachine, AppPaths + "IntegratorHelper.exe")[""]);
+            Assert.Equal(Helper.Exe, Helper.RegistryValues(LocalMachine, AppPaths + "Dialer.exe")[""]);
+            Assert.Equal(Helper.Exe, Helper.RegistryValues(LocalMachine, AppPaths + "IntegratorHelper.exe")[""]);
 
             Assert.Equal(0, Helper.Run("--action=DISABLE --name=TAPIHANDLER").ExitCode);
             var handoff = Helper.RegistryValues(Environment.GetEnvironmentVariable("HOME") + "/.mono/registry/CurrentUser", @"Software\Microsoft\Windows\CurrentVersion\Telephony\HandoffPriorities");
