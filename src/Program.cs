@@ -825,6 +825,7 @@ namespace IntegratorHelper
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

@@ -77,6 +77,19 @@ namespace IntegratorHelper.Tests
             var handoff = Helper.RegistryValues(Environment.GetEnvironmentVariable("HOME") + "/.mono/registry/CurrentUser", @"Software\Microsoft\Windows\CurrentVersion\Telephony\HandoffPriorities");
             Assert.Equal("Dialer.exe", handoff["RequestMakeCall"]);
             Assert.Equal("TAPIHANDLER=False", Helper.Run("--action=PRINT --name=TAPIHANDLER").Out.Trim());
+
+            var dialer = Helper.RegistryFolder(LocalMachine, AppPaths + "Dialer.exe");
+            Directory.Move(dialer, dialer + ".moved");
+            File.WriteAllText(dialer, "");
+            try
+            {
+                Assert.Equal(255, Helper.Run("--action=ENABLE --name=TAPIHANDLER").ExitCode);
+            }
+            finally
+            {
+                File.Delete(dialer);
+                Directory.Move(dialer + ".moved", dialer);
+            }
         }
 
         [Fact]
