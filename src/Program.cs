@@ -307,7 +307,7 @@ namespace IntegratorHelper
                 var fullCommandLine = integratorProcess.GetCommandLine();
 
                 Logger.Info("Command line: " + fullCommandLine);
-                if (fullCommandLine.Contains(user))
+                if (Regex.IsMatch(fullCommandLine, "(^|\\s)(?<q>\"?)(?i:--user=)" + Regex.Escape(user) + "\\k<q>(\\s|$)"))
                 {
                     Logger.Info("Looks like it's already running with good credentials");
                     return;

@@ -86,7 +86,9 @@ namespace UC.Common.Windows.Extensions
     {
         public static string GetCommandLine(this Process process)
         {
-            return File.ReadAllText($"/proc/{process.Id}/cmdline").Replace('\0', ' ').TrimEnd();
+            // Quoted where it holds a space, as Windows shows the arguments that it was started with.
+            var arguments = File.ReadAllText($"/proc/{process.Id}/cmdline").TrimEnd('\0').Split('\0');
+            return string.Join(" ", arguments.Select(a => a.Any(char.IsWhiteSpace) ? "\"" + a + "\"" : a));
         }
     }
 }

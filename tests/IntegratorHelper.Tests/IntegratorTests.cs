@@ -29,6 +29,8 @@ namespace IntegratorHelper.Tests
 
             Assert.Equal(0, Helper.Run("--action=RUN --name=INTEGRATOR --params=\"user=alice;tel=+4930123\"").ExitCode);
             Assert.Equal(alice, Helper.Integrators().Single().Id);
+            Assert.Equal(0, Helper.Run("--action=RUN --name=INTEGRATOR --params=user=ali").ExitCode);
+            AssertRunning("--user=ali");
 
             Assert.Equal(0, Helper.Run("--action=RUN --name=INTEGRATOR --params=user=bob").ExitCode);
             AssertRunning("--user=bob");
@@ -36,7 +38,7 @@ namespace IntegratorHelper.Tests
             AssertRunning("--user=carol");
             Assert.Equal(0, Helper.Run("dave,+4930").ExitCode);
             AssertRunning("--user=dave --tel=+4930");
-            Helper.AssertIntegratorLines("Started: --user=alice --tel=+4930123", "Started: --user=bob", "Started: --user=carol", "Started: --user=dave --tel=+4930");
+            Helper.AssertIntegratorLines("Started: --user=alice --tel=+4930123", "Started: --user=ali", "Started: --user=bob", "Started: --user=carol", "Started: --user=dave --tel=+4930");
         }
 
         [Fact]
