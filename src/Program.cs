@@ -533,7 +533,7 @@ namespace IntegratorHelper
             {
                 var s = new StringBuilder(1002);
                 var r = Tapi32.lineGetRequest(hApp, (uint)0x00000001, s);
-                if (r != unchecked((int)0x80000045))
+                if (r == 0)
                 {
                     DoDial(s.ToString());
                     return true;
@@ -731,7 +731,7 @@ namespace IntegratorHelper
                 {
                     string provider = (string)k.GetValue($"ProviderFileName{x}", "");
                     if (provider.Equals(tapiFullName, StringComparison.InvariantCultureIgnoreCase) ||
-                        (!tapiShortName.IsNullOrEmpty() && provider.Equals(tapiShortName)))
+                        (!tapiShortName.IsNullOrEmpty() && provider.Equals(tapiShortName, StringComparison.InvariantCultureIgnoreCase)))
                     {
                         if (enable)
                         {
