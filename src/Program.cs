@@ -78,11 +78,11 @@ namespace IntegratorHelper
             {
                 command = rest;
             }
-            var v = command.Split(',');
+            var parts = command.Split(',');
             if (isLaunch)
             {
                 Logger.Info("Alternative command line is IntegratorLaunch");
-                if (v.Length < 2)
+                if (parts.Length < 2)
                 {
                     opts = null;
                     Logger.Error("IntegratorLaunch command line must have at least two parameters");
@@ -90,9 +90,9 @@ namespace IntegratorHelper
                 }
                 opts = new Options
                 {
-                    Action = v[0],
-                    Name = v[1],
-                    Parameters = v.Optional(2),
+                    Action = parts[0],
+                    Name = parts[1],
+                    Parameters = parts.Optional(2),
                 };
                 return true;
             }
@@ -102,11 +102,11 @@ namespace IntegratorHelper
             {
                 command = rest;
             }
-            v = command.Split(',');
+            parts = command.Split(',');
             if (isHelper)
             {
                 Logger.Info("Alternative command line is IntegratorHelper");
-                if (v.Length < 2)
+                if (parts.Length < 2)
                 {
                     opts = null;
                     Logger.Error("IntegratorHelper command line must have at least two parameters");
@@ -114,9 +114,9 @@ namespace IntegratorHelper
                 }
                 opts = new Options
                 {
-                    Action = v[0],
-                    Name = v[1],
-                    Parameters = v.Optional(2),
+                    Action = parts[0],
+                    Name = parts[1],
+                    Parameters = parts.Optional(2),
                 };
                 return true;
             }
@@ -125,7 +125,7 @@ namespace IntegratorHelper
             var nvc = new NameValueCollection();
             for (var i = 0; i < keys.Length; i++)
             {
-                var value = v.Optional(i);
+                var value = parts.Optional(i);
                 if (value.IsNullOrEmpty())
                 {
                     break;
@@ -212,8 +212,8 @@ namespace IntegratorHelper
 
         private static void DoAction(Options opts)
         {
-            var val = opts.Action.ToUpperInvariant();
-            switch (val)
+            var action = opts.Action.ToUpperInvariant();
+            switch (action)
             {
                 case "RUN":
                     {
@@ -225,7 +225,7 @@ namespace IntegratorHelper
                     break;
                 case "ENABLE":
                 case "DISABLE":
-                    DoEnable(opts.Name, val == "ENABLE", opts.Parameters);
+                    DoEnable(opts.Name, action == "ENABLE", opts.Parameters);
                     break;
                 case "PRINT":
                     DoPrint(opts.Name, opts.Parameters);
@@ -249,7 +249,7 @@ namespace IntegratorHelper
                     DoRecordResume();
                     break;
                 default:
-                    throw new NotSupportedException($"{val}={opts.Name}");
+                    throw new NotSupportedException($"{action}={opts.Name}");
             }
 
 
@@ -265,24 +265,24 @@ namespace IntegratorHelper
             SendRpcCommand(RpcCommandType.RecordSuspend, "");
         }
 
-        private static void DoRun(string opts, string p)
+        private static void DoRun(string name, string parameters)
         {
-            Logger.Info("Do run: " + opts);
-            if (opts == "INTEGRATOR")
+            Logger.Info("Do run: " + name);
+            if (name == "INTEGRATOR")
             {
-                DoRunIntegrator(p);
+                DoRunIntegrator(parameters);
             }
             else
             {
-                throw new NotSupportedException(opts + " is not supported");
+                throw new NotSupportedException(name + " is not supported");
             }
         }
 
-        private static void DoRunIntegrator(string paramz)
+        private static void DoRunIntegrator(string parameters)
         {
-            paramz = paramz.StripPrefix(IntegratorLaunch, StringComparison.OrdinalIgnoreCase);
+            parameters = parameters.StripPrefix(IntegratorLaunch, StringComparison.OrdinalIgnoreCase);
 
-            var nvc = paramz.ToNameValueCollection();
+            var nvc = parameters.ToNameValueCollection();
             var user = nvc["user"];
 
             if (user.IsNullOrEmpty())
@@ -349,28 +349,28 @@ namespace IntegratorHelper
         private static void DoDial(string number, string name = null)
         {
             Logger.Info("Do dialing: " + number + " (name: " + name + ")");
-            var escaped = HttpUtility.UrlDecode(number.RemoveSpaces().Replace("+", @"%2b"));
+            var unescaped = HttpUtility.UrlDecode(number.RemoveSpaces().Replace("+", @"%2b"));
 
-            if (number != escaped)
+            if (number != unescaped)
             {
-                Logger.Info("Do dialing: " + number + " -> " + escaped);
+                Logger.Info("Do dialing: " + number + " -> " + unescaped);
             }
 
 
             if (name == "LYNC")
             {
                 string protocol, res;
-                ParseLyncNumber(escaped, out protocol, out res);
+                ParseLyncNumber(unescaped, out protocol, out res);
                 if (protocol != "tel")
                 {
                     throw new NotSupportedException("Protocol " + protocol + " is not yet supported");
 
                 }
-                escaped = res;
+                unescaped = res;
             }
 
 
-            SendRpcCommand(RpcCommandType.MakeCall, escaped);
+            SendRpcCommand(RpcCommandType.MakeCall, unescaped);
         }
 
 
@@ -473,7 +473,7 @@ namespace IntegratorHelper
             }
         }
 
-        private static string GetCertificateThumbrintFromOrDie(string fileName)
+        private static string GetCertificateThumbprintFromOrDie(string fileName)
         {
             try
             {
@@ -488,34 +488,34 @@ namespace IntegratorHelper
 
         static void DoSelfTest()
         {
-            var b0 = IsTapiEnabled();
+            var tapiDriverEnabled = IsTapiEnabled();
             PrintTapiDriver();
-            var b1 = IsTapiHandlerEnabled();
+            var tapiHandlerEnabled = IsTapiHandlerEnabled();
             PrintTapiHandler();
-            var b2 = IsCallToEnabled();
+            var callToEnabled = IsCallToEnabled();
             PrintCallTo();
 
             Console.WriteLine("\tChanging values:");
 
-            EnableTapiDriver(!b0, "");
+            EnableTapiDriver(!tapiDriverEnabled, "");
             PrintTapiDriver();
 
-            EnableTapiHandler(!b1);
+            EnableTapiHandler(!tapiHandlerEnabled);
             PrintTapiHandler();
 
-            EnableCallTo(!b2);
+            EnableCallTo(!callToEnabled);
             PrintCallTo();
 
 
             Console.WriteLine("\tRestoring values:");
 
-            EnableTapiDriver(b0, "");
+            EnableTapiDriver(tapiDriverEnabled, "");
             PrintTapiDriver();
 
-            EnableTapiHandler(b1);
+            EnableTapiHandler(tapiHandlerEnabled);
             PrintTapiHandler();
 
-            EnableCallTo(b2);
+            EnableCallTo(callToEnabled);
             PrintCallTo();
         }
 
@@ -673,14 +673,14 @@ namespace IntegratorHelper
                     k.SetValue(string.Empty, exe);
                     k.Close();
 
-                    var k1 = Registry.ClassesRoot.OpenSubKey(p, true);
-                    k1?.SetValue(string.Empty, "URL:" + p.ToUpper() + " Protocol");
-                    k1?.SetValue("URL Protocol", string.Empty);
-                    k1?.Close();
+                    var protocolKey = Registry.ClassesRoot.OpenSubKey(p, true);
+                    protocolKey?.SetValue(string.Empty, "URL:" + p.ToUpper() + " Protocol");
+                    protocolKey?.SetValue("URL Protocol", string.Empty);
+                    protocolKey?.Close();
 
-                    var k2 = Registry.ClassesRoot.OpenSubKey(p + @"\shell", true);
-                    k2?.SetValue(string.Empty, "open");
-                    k2?.Close();
+                    var shellKey = Registry.ClassesRoot.OpenSubKey(p + @"\shell", true);
+                    shellKey?.SetValue(string.Empty, "open");
+                    shellKey?.Close();
 
                 }
                 else
@@ -878,12 +878,12 @@ namespace IntegratorHelper
 
             var certDescriptors = new[]
             {
-                new {storeName = StoreName.Root,storeLocation = StoreLocation.LocalMachine,fingerPrint = "IntegratorCA" + suffix},
-                new {storeName = StoreName.My,storeLocation = StoreLocation.LocalMachine,fingerPrint = "IntegratorApi" + suffix},
+                new {storeName = StoreName.Root,storeLocation = StoreLocation.LocalMachine,subjectName = "IntegratorCA" + suffix},
+                new {storeName = StoreName.My,storeLocation = StoreLocation.LocalMachine,subjectName = "IntegratorApi" + suffix},
             };
             foreach (var c in certDescriptors)
             {
-                var certs = UC.Common.Utils.CertificateUtils.FindCertificates(c.storeName, c.storeLocation, c.fingerPrint);
+                var certs = UC.Common.Utils.CertificateUtils.FindCertificates(c.storeName, c.storeLocation, c.subjectName);
                 foreach (var cert in certs)
                 {
                     UC.Common.Utils.CertificateUtils.RemoveCertificate(cert, c.storeName, c.storeLocation);
@@ -1014,13 +1014,13 @@ namespace IntegratorHelper
             {
                 port = value;
             }
-            var hostname = pars["host"].ToSafeString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            var hostNames = pars["host"].ToSafeString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (!hostname.Any())
+            if (!hostNames.Any())
             {
-                hostname = new[] { "localhost", "localhost.galnotec.net" };
+                hostNames = new[] { "localhost", "localhost.galnotec.net" };
             }
-            EnableSsl(enable, hostname, port);
+            EnableSsl(enable, hostNames, port);
 
         }
 
