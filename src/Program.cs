@@ -23,8 +23,6 @@ using UC.Common.Windows;
 using UC.Common.Windows.Extensions;
 using UC.Common.Windows.Native;
 using UC.Common.Windows.Utils;
-using IO = System.IO;
-using Net = SslCertBinding.Net;
 using UCIO = UC.Common.IO;
 
 namespace IntegratorHelper
@@ -438,7 +436,7 @@ namespace IntegratorHelper
                 return false;
             }
 
-            var p = Process.Start(IntegratorExe, arguments);
+            Process.Start(IntegratorExe, arguments);
             return true;
         }
 
@@ -529,10 +527,10 @@ namespace IntegratorHelper
                 return false;
             }
 
-            if (Tapi32.lineRegisterRequestRecipient(hApp, 0, (uint)0x00000001, 1) == 0)
+            if (Tapi32.lineRegisterRequestRecipient(hApp, 0, 0x00000001, 1) == 0)
             {
                 var s = new StringBuilder(1002);
-                var r = Tapi32.lineGetRequest(hApp, (uint)0x00000001, s);
+                var r = Tapi32.lineGetRequest(hApp, 0x00000001, s);
                 if (r == 0)
                 {
                     DoDial(s.ToString());
@@ -570,21 +568,21 @@ namespace IntegratorHelper
         {
             bool b = IsCallToEnabled();
             Logger.Info($"CallTo is enabled: {b}");
-            WriteOut($"{"CALLTO"}={b}");
+            WriteOut($"CALLTO={b}");
         }
 
         private static void PrintTapiHandler()
         {
             var b = IsTapiHandlerEnabled();
             Logger.Info($"TAPI handler is enabled: {b}");
-            WriteOut($"{"TAPIHANDLER"}={b}");
+            WriteOut($"TAPIHANDLER={b}");
         }
 
         private static void PrintTapiDriver()
         {
             bool b = IsTapiEnabled();
             Logger.Info($"TAPI driver is enabled: {b}");
-            WriteOut($"{"TAPIDRIVER"}={b}");
+            WriteOut($"TAPIDRIVER={b}");
         }
 
         private static bool IsTapiHandlerEnabled()
@@ -598,7 +596,7 @@ namespace IntegratorHelper
             try
             {
                 var val = k.GetValue("RequestMakeCall", "").ToString();
-                var thisVal = IO.Path.GetFileName(ThisExe.Value);
+                var thisVal = Path.GetFileName(ThisExe.Value);
                 return val.Equals(thisVal, StringComparison.InvariantCultureIgnoreCase);
             }
             finally
@@ -804,7 +802,7 @@ namespace IntegratorHelper
                         throw new Exception("There is problem (un)registering the Dialer.");
                     }
 
-                    if (Tapi32.lineRegisterRequestRecipient(dwHandle, 0, (uint)0x00000001, 1) != 0)
+                    if (Tapi32.lineRegisterRequestRecipient(dwHandle, 0, 0x00000001, 1) != 0)
                     {
                         throw new Exception("Could not (un)register Dialer");
                     }
@@ -863,7 +861,7 @@ namespace IntegratorHelper
         {
             Logger.Trace($"{nameof(port)}={port}");
 
-            var conf = new Net.CertificateBindingConfiguration();
+            var conf = new CertificateBindingConfiguration();
             var ipEndPoint = new IPEndPoint(IPAddress.Parse("0.0.0.0"), port);
             var appId = Guid.Parse(SslAppId);
 
@@ -893,7 +891,7 @@ namespace IntegratorHelper
 
             if (port != null)
             {
-                var conf = new Net.CertificateBindingConfiguration();
+                var conf = new CertificateBindingConfiguration();
                 var ipEndPoint = new IPEndPoint(IPAddress.Parse("0.0.0.0"), port.Value);
                 try
                 {
@@ -928,7 +926,7 @@ namespace IntegratorHelper
                 else
                 {
                     k?.DeleteValue("SSLEnabledV2", false);
-                };
+                }
 
             }
             finally
@@ -998,7 +996,7 @@ namespace IntegratorHelper
 
             var enabled = IsSslEnabled(port);
             Logger.Info($"Ssl for port {port} is {(enabled ? "enabled" : "disabled")}");
-            WriteOut($"{"SSL"}={enabled}");
+            WriteOut($"SSL={enabled}");
 
         }
 
