@@ -45,6 +45,9 @@ namespace IntegratorHelper.Tests
 
     public static class Helper
     {
+        // Mono's registry folder of HKEY_LOCAL_MACHINE
+        public const string LocalMachine = "/etc/mono/registry/LocalMachine";
+
         public static readonly string Dir = FindExeDir();
         public static readonly string Exe = Path.Combine(Dir, "IntegratorHelper.exe");
         public static readonly string IntegratorLog = Path.Combine(Dir, "Integrator.log");

@@ -42,14 +42,14 @@ namespace IntegratorHelper.Tests
             Assert.Equal("CN=IntegratorCA-8443", api.Issuer);
             Assert.Equal("DNS Name=localhost, DNS Name=api.example.test", HostNames(api));
             Assert.Equal($"0.0.0.0 8443 {api.Thumbprint} My 214124cd-d05b-4309-9af9-9caa44b2b74a", Assert.Single(Bindings(), b => b.StartsWith("0.0.0.0 8443 ")));
-            Assert.Equal("1", Helper.RegistryValues("/etc/mono/registry/LocalMachine", Settings)["SSLEnabledV2"]);
+            Assert.Equal("1", Helper.RegistryValues(Helper.LocalMachine, Settings)["SSLEnabledV2"]);
             Assert.Equal("SSL=True", Helper.Run("--action=PRINT --name=SSL --params=port=8443").Out.Trim());
 
             Assert.Equal(0, Helper.Run("--action=DISABLE --name=SSL --params=port=8443").ExitCode);
             Assert.Empty(Find(StoreName.Root, "CN=IntegratorCA-8443"));
             Assert.Empty(Find(StoreName.My, "CN=IntegratorApi-8443"));
             Assert.DoesNotContain(Bindings(), b => b.StartsWith("0.0.0.0 8443 "));
-            Assert.False(Helper.RegistryValues("/etc/mono/registry/LocalMachine", Settings).ContainsKey("SSLEnabledV2"));
+            Assert.False(Helper.RegistryValues(Helper.LocalMachine, Settings).ContainsKey("SSLEnabledV2"));
             Assert.Equal("SSL=False", Helper.Run("--action=PRINT --name=SSL --params=port=8443").Out.Trim());
         }
 

@@ -9,12 +9,11 @@ namespace IntegratorHelper.Tests
     [Collection("machine")]
     public class TapiTests
     {
-        private const string LocalMachine = "/etc/mono/registry/LocalMachine";
         private const string ProvidersKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Telephony\Providers";
 
         private static Dictionary<string, string> Providers()
         {
-            return Helper.RegistryValues(LocalMachine, ProvidersKey);
+            return Helper.RegistryValues(Helper.LocalMachine, ProvidersKey);
         }
 
         [Fact]
@@ -26,7 +25,7 @@ namespace IntegratorHelper.Tests
             var enable = Helper.Run("--action=ENABLE --name=TAPIDRIVER --params=\"name=Desk Phone;show=1\"", readStderr: true);
             Assert.Equal(0, enable.ExitCode);
             Assert.Contains($"lineConfigProvider: configuring provider {id}", enable.Error);
-            Assert.Equal("Desk Phone", Helper.RegistryValues(LocalMachine, @"SOFTWARE\UC")["DisplayName"]);
+            Assert.Equal("Desk Phone", Helper.RegistryValues(Helper.LocalMachine, @"SOFTWARE\UC")["DisplayName"]);
             Assert.Equal("TAPIDRIVER=True", Helper.Run("--action=PRINT --name=TAPIDRIVER").Out.Trim());
             Assert.Equal(0, Helper.Run("--action=ENABLE --name=TAPIDRIVER").ExitCode);
             Assert.Equal(0, Helper.Run("--action=ENABLE --name=TAPIFULLDRIVER").ExitCode);
@@ -50,7 +49,7 @@ namespace IntegratorHelper.Tests
         [Fact]
         public void EnableTapiDriverFailsWithoutTheProvidersKey()
         {
-            var key = Helper.RegistryFolder(LocalMachine, ProvidersKey);
+            var key = Helper.RegistryFolder(Helper.LocalMachine, ProvidersKey);
             Directory.Move(key, key + ".moved");
             try
             {
@@ -70,15 +69,15 @@ namespace IntegratorHelper.Tests
             const string AppPaths = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\";
             Assert.Equal(0, Helper.Run("--action=ENABLE --name=TAPIHANDLER").ExitCode);
             Assert.Equal("TAPIHANDLER=True", Helper.Run("--action=PRINT --name=TAPIHANDLER").Out.Trim());
-            Assert.Equal(Helper.Exe, Helper.RegistryValues(LocalMachine, AppPaths + "Dialer.exe")[""]);
-            Assert.Equal(Helper.Exe, Helper.RegistryValues(LocalMachine, AppPaths + "IntegratorHelper.exe")[""]);
+            Assert.Equal(Helper.Exe, Helper.RegistryValues(Helper.LocalMachine, AppPaths + "Dialer.exe")[""]);
+            Assert.Equal(Helper.Exe, Helper.RegistryValues(Helper.LocalMachine, AppPaths + "IntegratorHelper.exe")[""]);
 
             Assert.Equal(0, Helper.Run("--action=DISABLE --name=TAPIHANDLER").ExitCode);
             var handoff = Helper.RegistryValues(Environment.GetEnvironmentVariable("HOME") + "/.mono/registry/CurrentUser", @"Software\Microsoft\Windows\CurrentVersion\Telephony\HandoffPriorities");
             Assert.Equal("Dialer.exe", handoff["RequestMakeCall"]);
             Assert.Equal("TAPIHANDLER=False", Helper.Run("--action=PRINT --name=TAPIHANDLER").Out.Trim());
 
-            var dialer = Helper.RegistryFolder(LocalMachine, AppPaths + "Dialer.exe");
+            var dialer = Helper.RegistryFolder(Helper.LocalMachine, AppPaths + "Dialer.exe");
             Directory.Move(dialer, dialer + ".moved");
             File.WriteAllText(dialer, "");
             try
