@@ -44,9 +44,12 @@ int main(int argc, char **argv)
     writeLine(line);
 
     snprintf(address.sun_path, sizeof(address.sun_path), "%s/CoreFxPipe_%s", tmp != NULL ? tmp : "/tmp", name);
-    unlink(address.sun_path);
     server = socket(AF_UNIX, SOCK_STREAM, 0);
-    if (bind(server, (struct sockaddr *)&address, sizeof(address)) != 0 || listen(server, 5) != 0)
+    /* another Integrator started at the same time may bind between this one's unlink and bind: take it over */
+    for (i = 0; i < 10 && (unlink(address.sun_path), bind(server, (struct sockaddr *)&address, sizeof(address)) != 0); i++)
+    {
+    }
+    if (i == 10 || listen(server, 5) != 0)
     {
         perror(address.sun_path);
         return 1;
